@@ -32,10 +32,10 @@ namespace CustomAction
                 // so "R18.0" itself is skipped while "R18.1" and later are included; each yields
                 // its product subkeys matching "ACAD-....:...".
                 var autocadProductIds = key == null ? null : key.GetSubKeyNames()
-                    .Where(s => s.StartsWith("R") && (s.CompareTo("R18.0") > 0))
+                    .Where(s => s.StartsWith("R", StringComparison.OrdinalIgnoreCase) && (s.CompareTo("R18.0") > 0))
                     .Select(s => string.Format(@"{0}\{1}", prefix, s))
                     .SelectMany(s => Registry.CurrentUser.OpenSubKey(s).GetSubKeyNames()
-                        .Where(k => System.Text.RegularExpressions.Regex.IsMatch(k, "^ACAD-....:...")).Select(k => string.Format(@"{0}\{1}", s, k)));
+                        .Where(k => System.Text.RegularExpressions.Regex.IsMatch(k, "^ACAD-....:...", System.Text.RegularExpressions.RegexOptions.IgnoreCase)).Select(k => string.Format(@"{0}\{1}", s, k)));
 
                 // With no current-user AutoCAD key or no matching product, the install is aborted
                 // by throwing, which makes the installer roll back.
@@ -52,7 +52,7 @@ namespace CustomAction
                 {
                     using (var variablesKey = localMachine.CreateSubKey(autocadProductId + @"\Variables\LAYLOCKSEL"))
                     {
-                        variablesKey.SetValue("", 0, RegistryValueKind.String);
+                        variablesKey.SetValue("", "0", RegistryValueKind.String);
                         variablesKey.SetValue("LowerBound", 0, RegistryValueKind.DWord);
                         variablesKey.SetValue("PrimaryType", 5003, RegistryValueKind.DWord);
                         variablesKey.SetValue("StorageType", 1, RegistryValueKind.DWord);
@@ -60,7 +60,7 @@ namespace CustomAction
                     }
 
                     // R18.x products load the _18 build and every later release the _19 build.
-                    var filename = string.Format(@"{0}\{1}.dll", target, autocadProductId.Contains("R18.") ? "LayLockSel_18" : "LayLockSel_19");
+                    var filename = string.Format(@"{0}\{1}.dll", target, autocadProductId.IndexOf("R18.", StringComparison.OrdinalIgnoreCase) >= 0 ? "LayLockSel_18" : "LayLockSel_19");
 
                     using (var applicationsKey = localMachine.CreateSubKey(autocadProductId + @"\Applications\LAYLOCKSEL"))
                     {
@@ -87,10 +87,10 @@ namespace CustomAction
                 // Unlike Install, a missing AutoCAD key is not checked here and throws; products
                 // are enumerated from the current user, not from what Install wrote.
                 var autocadProductIds = key.GetSubKeyNames()
-                    .Where(s => s.StartsWith("R") && (s.CompareTo("R18.0") > 0))
+                    .Where(s => s.StartsWith("R", StringComparison.OrdinalIgnoreCase) && (s.CompareTo("R18.0") > 0))
                     .Select(s => string.Format(@"{0}\{1}", prefix, s))
                     .SelectMany(s => Registry.CurrentUser.OpenSubKey(s).GetSubKeyNames()
-                        .Where(k => System.Text.RegularExpressions.Regex.IsMatch(k, "^ACAD-....:...")).Select(k => string.Format(@"{0}\{1}", s, k)));
+                        .Where(k => System.Text.RegularExpressions.Regex.IsMatch(k, "^ACAD-....:...", System.Text.RegularExpressions.RegexOptions.IgnoreCase)).Select(k => string.Format(@"{0}\{1}", s, k)));
 
                 var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 foreach (var autocadProductId in autocadProductIds)

@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.GraphicsInterface;
 
 namespace RadicalPurge
@@ -118,10 +117,11 @@ namespace RadicalPurge
                                 // Determine whether the XRef is actually used
 
                                 if (btr.GetBlockReferenceIds(true, false).Count == 0)
+                                {
                                     db.DetachXref(btr.ObjectId);
+                                    cnt++;
+                                }
                             }
-                            cnt++;
-                        
                         }
                         else
                         {
