@@ -42,6 +42,13 @@ namespace Tests
                 Registry.CurrentUser.CreateSubKey(Prefix + product).Close();
         }
 
+        // LAYLOCKSEL registered as Install registers it, for one AutoCAD 2014.
+        public static void Install()
+        {
+            Products(@"R19.1\ACAD-D001:409");
+            Setup.Program.Main(new[] { "install", "/opt/LayLockSel" });
+        }
+
         // The values of a machine key as "name=value", sorted, or null when the key is missing.
         public static string Values(string path)
         {
@@ -74,8 +81,7 @@ namespace Tests
         [Fact]
         public void UninstallRemovesBothKeys()
         {
-            Autocad.Products(@"R19.1\ACAD-D001:409");
-            Setup.Program.Main(new[] { "install", "/opt/LayLockSel" });
+            Autocad.Install();
 
             Setup.Program.Main(new[] { "uninstall", "/opt/LayLockSel" });
 

@@ -29,8 +29,7 @@ namespace Tests
 
         public LayLockSelTests()
         {
-            Autocad.Products(@"R19.1\ACAD-D001:409");
-            Setup.Program.Main(new[] { "install", "/opt/LayLockSel" });
+            Autocad.Install();
             laylocksel = SystemObjects.Variables["LAYLOCKSEL"];
             laylocksel.Value = 0;
         }

@@ -22,6 +22,7 @@ namespace Tests
         [Fact]
         public void RadicalPurgeAsksForTheFlagAndReportsTheCount()
         {
+            Autocad.Install();
             var output = new StringWriter();
             Console.SetOut(output);
             Console.SetIn(new StringReader("RADICALPURGE\nblocks\nRADICALPURGE\n3\n"));
