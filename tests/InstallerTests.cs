@@ -87,6 +87,12 @@ namespace Tests
 
             Assert.Null(Autocad.Values(@"R19.1\ACAD-D001:409\Variables\LAYLOCKSEL"));
             Assert.Null(Autocad.Values(@"R19.1\ACAD-D001:409\Applications\LAYLOCKSEL"));
+
+            // A product without its machine key, then no AutoCAD at all: nothing to remove, no failure.
+            Autocad.Products(@"R19.1\ACAD-D001:409");
+            Assert.Equal(0, Setup.Program.Main(new[] { "uninstall", "/opt/LayLockSel" }));
+            Autocad.Products();
+            Assert.Equal(0, Setup.Program.Main(new[] { "uninstall", "/opt/LayLockSel" }));
         }
 
         [Fact]

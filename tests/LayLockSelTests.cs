@@ -75,7 +75,8 @@ namespace Tests
         [Fact]
         public void FilterFollowsTheActiveDrawing()
         {
-            OpenDrawing();
+            // Loaded at the start screen, with no drawing open.
+            Application.DocumentManager.MdiActiveDocument = null;
             laylocksel.Value = 1;
             Load();
 

@@ -84,9 +84,9 @@ namespace CustomAction
             var prefix = @"Software\Autodesk\AutoCAD";
             using (var key = Registry.CurrentUser.OpenSubKey(prefix))
             {
-                // Unlike Install, a missing AutoCAD key is not checked here and throws; products
-                // are enumerated from the current user, not from what Install wrote.
-                var autocadProductIds = key.GetSubKeyNames()
+                // A missing AutoCAD key leaves nothing to remove; products are enumerated from the
+                // current user, not from what Install wrote.
+                var autocadProductIds = key == null ? new string[0] : key.GetSubKeyNames()
                     .Where(s => s.StartsWith("R", StringComparison.OrdinalIgnoreCase) && (s.CompareTo("R18.0") > 0))
                     .Select(s => string.Format(@"{0}\{1}", prefix, s))
                     .SelectMany(s => Registry.CurrentUser.OpenSubKey(s).GetSubKeyNames()
@@ -97,6 +97,9 @@ namespace CustomAction
                 {
                     using (var autocadProductKey = localMachine.OpenSubKey(autocadProductId, true))
                     {
+                        // A product whose machine key is gone (AutoCAD removed first) has nothing left.
+                        if (autocadProductKey == null) continue;
+
                         using (var variablesKey = autocadProductKey.OpenSubKey(@"Variables", true))
                         {
                             // Passing false lets deletion proceed when the entry is already

@@ -11,15 +11,14 @@ namespace LayLockSel {
 
         public SysVar() {
             _docMan = Application.DocumentManager;
-            // This needs an active document when the add-in loads. Otherwise the constructor
-            // fails.
-            _ed = _docMan.MdiActiveDocument.Editor;
+            // With no drawing open (the start screen), the editor comes with the first activated one.
+            _ed = _docMan.MdiActiveDocument?.Editor;
             _var = SystemObjects.Variables["LAYLOCKSEL"];
         }
 
         void IExtensionApplication.Initialize() {
             _docMan.DocumentActivated += new DocumentCollectionEventHandler(onDocumentActivated);
-            Activate();
+            if (_ed != null) Activate();
         }
 
         void IExtensionApplication.Terminate() { }

@@ -108,8 +108,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
             set
             {
                 active = value;
-                HostApplicationServices.WorkingDatabase = value.Database;
-                DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+                // Null stands for no drawing open, as at the start screen.
+                HostApplicationServices.WorkingDatabase = value?.Database;
+                if (value != null) DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
             }
         }
 
