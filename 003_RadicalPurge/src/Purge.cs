@@ -78,7 +78,7 @@ namespace RadicalPurge
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     // Make sure all the layers are unlocked, storing their original state
-                    List<LayerTableRecord> lockedLayerPurgeFilter = new List<LayerTableRecord>();
+                    List<LayerTableRecord> lockedLayers = new List<LayerTableRecord>();
 
                     // Entities on a locked layer cannot be opened for write, so every locked layer
                     // is unlocked for the duration of the walk. The records stay open in this
@@ -94,7 +94,7 @@ namespace RadicalPurge
 
                             // Only layers that were locked before the walk are remembered here, so
                             // only those are locked again afterwards.
-                            lockedLayerPurgeFilter.Add(ltr);
+                            lockedLayers.Add(ltr);
                         }
                     }
 
@@ -196,7 +196,7 @@ namespace RadicalPurge
                     }
 
                     // Restore the state of those layers we unlocked
-                    foreach (LayerTableRecord ltr in lockedLayerPurgeFilter)                        
+                    foreach (LayerTableRecord ltr in lockedLayers)                        
                     {
                         // The records were upgraded to write when they were unlocked, so they can
                         // be relocked here without reopening them.
@@ -298,18 +298,18 @@ namespace RadicalPurge
                 // This dictionary holds a few little-used yet hard-referenced items like
                 // muleaderstyles and underlay definitions, iterate through them
 
-                Dictionary<int, string> GetObjectsFromNamedDictTokeys = new Dictionary<int, string>();
+                Dictionary<int, string> namedDictsByFlag = new Dictionary<int, string>();
                 // Each key is the flag bit that enables the matching named dictionary, so one loop
                 // handles all four of them.
-                GetObjectsFromNamedDictTokeys.Add(32, "ACAD_MLEADERSTYLE");
-                GetObjectsFromNamedDictTokeys.Add(524288, "ACAD_DWFDEFINITIONS");
-                GetObjectsFromNamedDictTokeys.Add(1048576, "ACAD_PDFDEFINITIONS");
-                GetObjectsFromNamedDictTokeys.Add(2097152, "ACAD_DGNDEFINITIONS");
+                namedDictsByFlag.Add(32, "ACAD_MLEADERSTYLE");
+                namedDictsByFlag.Add(524288, "ACAD_DWFDEFINITIONS");
+                namedDictsByFlag.Add(1048576, "ACAD_PDFDEFINITIONS");
+                namedDictsByFlag.Add(2097152, "ACAD_DGNDEFINITIONS");
                 
 
                 // Work through the keys
 
-                foreach (KeyValuePair<int, string> kvp in GetObjectsFromNamedDictTokeys)
+                foreach (KeyValuePair<int, string> kvp in namedDictsByFlag)
                 {
                     if ((flag & kvp.Key) == kvp.Key && nod.Contains(kvp.Value))
                     {
@@ -435,10 +435,10 @@ namespace RadicalPurge
 
                 if ((flag & 16384) == 16384 && nod.Contains("ACAD_SCALELIST"))
                 {
-                    DBDictionary svssDict = (DBDictionary)tr.GetObject(nod.GetAt("ACAD_SCALELIST"), OpenMode.ForRead);
+                    DBDictionary scaleListDict = (DBDictionary)tr.GetObject(nod.GetAt("ACAD_SCALELIST"), OpenMode.ForRead);
 
                     // Save the 'A0' definition
-                    foreach (DBDictionaryEntry entry in svssDict)
+                    foreach (DBDictionaryEntry entry in scaleListDict)
                     {
                         // Every scale except the one keyed "A0" is a candidate, so the list is
                         // never emptied.
@@ -455,9 +455,9 @@ namespace RadicalPurge
 
                 if ((flag & 262144) == 262144 && nod.Contains("ACAD_IMAGE_DICT"))
                 {
-                    DBDictionary embedDict = (DBDictionary)tr.GetObject(nod.GetAt("ACAD_IMAGE_DICT"), OpenMode.ForRead);
+                    DBDictionary imageDict = (DBDictionary)tr.GetObject(nod.GetAt("ACAD_IMAGE_DICT"), OpenMode.ForRead);
 
-                    foreach (DBDictionaryEntry entry in embedDict)
+                    foreach (DBDictionaryEntry entry in imageDict)
                     {
                         if (entry.Value.IsValid)
                         {
